@@ -12,6 +12,7 @@ using java.lang;
 using System.DirectoryServices;
 using System.Collections.Specialized;
 using com.ms.vjsharp.lang;
+using com.quavanex.catjsystem.catjsyenv;
 
 namespace com.quavanex.catjadministration.catjaddotnetsetup
 {
@@ -412,6 +413,126 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
 
             virtualDirectoryEntry.CommitChanges();
             return;
+        }
+
+        public static void Main(string[] args)
+        {
+            String targetDir = null;
+            String installPath = null;
+            String rootURI = null;
+            String resourceURI = null;
+            String applicationPool = null;
+            String applicationPoolUserName = null;
+            String applicationPoolUserPass = null;
+            String webSite = "IIS://localhost/W3SVC/1";
+            String spsDir = null;
+            bool lODT = false;
+            bool lTrace = false;
+            String[] dbParams = new String[] { "", "", "", "" };
+            StringCollection securityParams = new StringCollection();
+
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (StringImpl.equals(args[i], "-trace"))
+                    lTrace = true;
+                else if (StringImpl.equals(args[i], "-odt"))
+                    lODT = true;
+                else if (StringImpl.equals(args[i], "-db"))
+                {
+                    for (int j = 0; j < dbParams.Length && i + 1 < args.Length && !StringImpl.startsWith(args[i + 1], "-"); j++)
+                        dbParams[j] = args[++i];
+                }
+                else if (StringImpl.equals(args[i], "-security"))
+                {
+                    while (i + 1 < args.Length && !StringImpl.startsWith(args[i + 1], "-"))
+                        securityParams.Add(args[++i]);
+                }
+                else if (i + 1 >= args.Length)
+                {
+                    displayHelp();
+                    java.lang.System.exit(1);
+                }
+                else if (StringImpl.equals(args[i], "-targetDir"))
+                    targetDir = args[++i];
+                else if (StringImpl.equals(args[i], "-installPath"))
+                    installPath = args[++i];
+                else if (StringImpl.equals(args[i], "-rootURI"))
+                    rootURI = args[++i];
+                else if (StringImpl.equals(args[i], "-resourceURI"))
+                    resourceURI = args[++i];
+                else if (StringImpl.equals(args[i], "-applicationPool"))
+                    applicationPool = args[++i];
+                else if (StringImpl.equals(args[i], "-applicationPoolUserName"))
+                    applicationPoolUserName = args[++i];
+                else if (StringImpl.equals(args[i], "-applicationPoolUserPass"))
+                    applicationPoolUserPass = args[++i];
+                else if (StringImpl.equals(args[i], "-webSite"))
+                    webSite = args[++i];
+                else if (StringImpl.equals(args[i], "-sps"))
+                    spsDir = args[++i];
+                else
+                {
+                    displayHelp();
+                    java.lang.System.exit(1);
+                }
+            }
+
+            if (targetDir == null || installPath == null || rootURI == null || resourceURI == null)
+            {
+                displayHelp();
+                java.lang.System.exit(1);
+            }
+
+            _security = new IISSecurity();
+            int rc = _security.validateParameters(securityParams);
+            if (rc == 1)
+            {
+                displayHelp();
+                java.lang.System.exit(1);
+            }
+            if (rc != 0)
+                java.lang.System.exit(rc);
+
+            String[] pathList = installPath.Split(new char[] { ';' });
+            DotNetInstaller installer = new DotNetInstaller();
+            installer.initializeBinDirectory(targetDir, pathList);
+            installer.initializeLogsDirectory(targetDir);
+            installer.createWebConfig(rootURI, targetDir, installPath, dbParams);
+            installer.createGlobalAsax(targetDir);
+            if (_security.isSecured() && !_security.isWindowsSecured())
+                installer.createLogonAspx(targetDir);
+            installer.registerAssemblies(pathList);
+            _security.storeLdapConfiguration(new CATEnvironment(dbParams[0], dbParams[1], dbParams[2], dbParams[3]));
+
+            if (spsDir != null)
+            {
+                if (installer.initializeSPSBinDirectory(spsDir, pathList) != 0
+                    || installer.modifySPSWebConfig(spsDir, dbParams, installPath, pathList, lODT, lTrace) != 0
+                    || installer.excludeRootFromSPS(rootURI) != 0
+                    || installer.generateDWPFiles(spsDir, installPath) != 0)
+                    java.lang.System.exit(1);
+            }
+
+            setWebSitePath(webSite);
+            _runtimeVersion = System.Runtime.InteropServices.RuntimeEnvironment.GetSystemVersion();
+            _aspnetExtension = new StringBuffer().append("ASP.NET ").append(_runtimeVersion).ToString();
+            _isapiPath = Path.Combine(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory(), "aspnet_isapi.dll");
+            verifyASPNETAllowedOnIIS6();
+            if (applicationPool != null)
+            {
+                if (!verifyApplicationPool(applicationPool))
+                {
+                    java.lang.System.err.println(new StringBuffer().append("Application pool ").append(applicationPool).append(" not found").ToString());
+                    java.lang.System.exit(5);
+                }
+                if (applicationPoolUserName != null)
+                    setPoolIdentity(applicationPool, applicationPoolUserName, applicationPoolUserPass);
+            }
+            installer.enable32On64();
+            installer.configureIIS(targetDir, rootURI, applicationPool);
+            if (spsDir != null)
+                installer.configureISAPIFilterIIS(targetDir);
+            java.lang.System.exit(0);
         }
 
         private static void displayHelp()
