@@ -81,15 +81,12 @@ namespace java.lang
         public static Class FromType(global::System.Type type) { return new Class(type); }
         public static global::System.Type ToType(Class c) { return c._type; }
 
-        // Looks in the program's loaded assemblies, then in the ones it references
+        // Looks in the program's loaded assemblies
         public static Class forName(string name)
         {
             foreach (Assembly assembly in global::System.AppDomain.CurrentDomain.GetAssemblies())
                 if (assembly.GetType(name) != null)
                     return new Class(assembly.GetType(name));
-            foreach (AssemblyName reference in Assembly.GetEntryAssembly().GetReferencedAssemblies())
-                if (Assembly.Load(reference).GetType(name) != null)
-                    return new Class(Assembly.Load(reference).GetType(name));
             throw new global::System.TypeLoadException(name);
         }
 
