@@ -52,8 +52,6 @@ namespace com.quavanex.catjsystem
                     execute(connection, null, "CREATE TABLE CATSETTINGS (REPO VARCHAR(255) NOT NULL, NAME VARCHAR(255) NOT NULL, VALUE VARCHAR(4000))");
                 }
                 Hashtable values = (Hashtable)_repositories[repo];
-                if (values == null)
-                    return;
                 using (DbTransaction transaction = connection.BeginTransaction())
                 {
                     foreach (DictionaryEntry entry in values)

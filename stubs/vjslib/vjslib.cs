@@ -71,7 +71,6 @@ namespace java.lang
     {
         private readonly int _value;
         public Integer(int value) { _value = value; }
-        public override string ToString() { return _value.ToString(); }
     }
 
     public class Class
