@@ -789,14 +789,14 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
 
                 // Application settings
                 writer.WriteLine("   <appSettings>");
-                writer.WriteLine(new StringBuffer().append("     <add key=\"Persistency0\" value=\"").append(iDbParams[0]).append("\" />").ToString());
-                writer.WriteLine(new StringBuffer().append("     <add key=\"Persistency1\" value=\"").append(iDbParams[1]).append("\" />").ToString());
-                writer.WriteLine(new StringBuffer().append("     <add key=\"Persistency2\" value=\"").append(iDbParams[2]).append("\" />").ToString());
-                writer.WriteLine(new StringBuffer().append("     <add key=\"Persistency3\" value=\"").append(iDbParams[3]).append("\" />").ToString());
+                writer.WriteLine(new StringBuffer().append("     <add key=\"Persistency0\" value=\"").append(System.Security.SecurityElement.Escape(iDbParams[0])).append("\" />").ToString());
+                writer.WriteLine(new StringBuffer().append("     <add key=\"Persistency1\" value=\"").append(System.Security.SecurityElement.Escape(iDbParams[1])).append("\" />").ToString());
+                writer.WriteLine(new StringBuffer().append("     <add key=\"Persistency2\" value=\"").append(System.Security.SecurityElement.Escape(iDbParams[2])).append("\" />").ToString());
+                writer.WriteLine(new StringBuffer().append("     <add key=\"Persistency3\" value=\"").append(System.Security.SecurityElement.Escape(iDbParams[3])).append("\" />").ToString());
                 writer.WriteLine("     <add key=\"Environment\" value=\"default\" />");
-                writer.WriteLine(new StringBuffer().append("     <add key=\"CATStdoutFile\" value=\"").append(Path.Combine(iTargetDir, "logs\\SystemOut.txt")).append("\" />").ToString());
-                writer.WriteLine(new StringBuffer().append("     <add key=\"CATStderrFile\" value=\"").append(Path.Combine(iTargetDir, "logs\\SystemErr.txt")).append("\" />").ToString());
-                writer.WriteLine(new StringBuffer().append("     <add key=\"CATInstallPath\" value=\"").append(iInstallPath).append("\" />").ToString());
+                writer.WriteLine(new StringBuffer().append("     <add key=\"CATStdoutFile\" value=\"").append(System.Security.SecurityElement.Escape(Path.Combine(iTargetDir, "logs\\SystemOut.txt"))).append("\" />").ToString());
+                writer.WriteLine(new StringBuffer().append("     <add key=\"CATStderrFile\" value=\"").append(System.Security.SecurityElement.Escape(Path.Combine(iTargetDir, "logs\\SystemErr.txt"))).append("\" />").ToString());
+                writer.WriteLine(new StringBuffer().append("     <add key=\"CATInstallPath\" value=\"").append(System.Security.SecurityElement.Escape(iInstallPath)).append("\" />").ToString());
                 writer.WriteLine("   </appSettings>");
                 writer.WriteLine("");
 
@@ -882,6 +882,8 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
             for (int iPath = 0; iPath < iPathList.Length; iPath++)
             {
                 string dirInplantRep = Path.Combine(iPathList[iPath], "code\\clr");
+                if (!Directory.Exists(dirInplantRep))
+                    continue;
                 string[] assemblyList = Directory.GetFiles(dirInplantRep, "*.dll");
                 int len = assemblyList.Length;
                 for (int i = 0; i < len; i++)
@@ -1016,21 +1018,28 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                     sAppSettings = new StringBuffer().append(sAppSettings).append(document.SelectSingleNode("configuration").InnerXml).ToString();
                     sAppSettings = new StringBuffer().append(sAppSettings).append("<appSettings>").ToString();
                 }
+                else
+                {
+                    // Keep the existing settings, less the ones composed below
+                    foreach (XmlNode node in appSettings.SelectNodes("add[starts-with(@key,'Persistency') or @key='Environment' or starts-with(@key,'CATStd') or @key='CATInstallPath']"))
+                        appSettings.RemoveChild(node);
+                    sAppSettings = appSettings.InnerXml;
+                }
                 // Composition of all AppSettings nodes
                 if (!lODT)
                 {
-                    sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"Persistency0\" value=\"").append(iDbParams[0]).append("\" />\n").ToString();
-                    sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"Persistency1\" value=\"").append(iDbParams[1]).append("\" />\n").ToString();
-                    sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"Persistency2\" value=\"").append(iDbParams[2]).append("\" />\n").ToString();
-                    sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"Persistency3\" value=\"").append(iDbParams[3]).append("\" />\n").ToString();
+                    sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"Persistency0\" value=\"").append(System.Security.SecurityElement.Escape(iDbParams[0])).append("\" />\n").ToString();
+                    sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"Persistency1\" value=\"").append(System.Security.SecurityElement.Escape(iDbParams[1])).append("\" />\n").ToString();
+                    sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"Persistency2\" value=\"").append(System.Security.SecurityElement.Escape(iDbParams[2])).append("\" />\n").ToString();
+                    sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"Persistency3\" value=\"").append(System.Security.SecurityElement.Escape(iDbParams[3])).append("\" />\n").ToString();
                     sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"Environment\" value=\"default\" />\n").ToString();
                     if (lTrace)
                     {
-                        sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"CATStdoutFile\" value=\"").append(Path.Combine(new StringBuffer().append(iIISPath).append("\\Traces").ToString(), "SystemOut.txt")).append("\" />\n").ToString();
-                        sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"CATStderrFile\" value=\"").append(Path.Combine(new StringBuffer().append(iIISPath).append("\\Traces").ToString(), "SystemErr.txt")).append("\" />\n").ToString();
-                        sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"CATStdWebpartFile\" value=\"").append(Path.Combine(new StringBuffer().append(iIISPath).append("\\Traces").ToString(), "WebpartOut.txt")).append("\" />\n").ToString();
+                        sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"CATStdoutFile\" value=\"").append(System.Security.SecurityElement.Escape(Path.Combine(new StringBuffer().append(iIISPath).append("\\Traces").ToString(), "SystemOut.txt"))).append("\" />\n").ToString();
+                        sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"CATStderrFile\" value=\"").append(System.Security.SecurityElement.Escape(Path.Combine(new StringBuffer().append(iIISPath).append("\\Traces").ToString(), "SystemErr.txt"))).append("\" />\n").ToString();
+                        sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"CATStdWebpartFile\" value=\"").append(System.Security.SecurityElement.Escape(Path.Combine(new StringBuffer().append(iIISPath).append("\\Traces").ToString(), "WebpartOut.txt"))).append("\" />\n").ToString();
                     }
-                    sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"CATInstallPath\" value=\"").append(iInstallPath).append("\" />\n").ToString();
+                    sAppSettings = new StringBuffer().append(sAppSettings).append("<add key=\"CATInstallPath\" value=\"").append(System.Security.SecurityElement.Escape(iInstallPath)).append("\" />\n").ToString();
                 }
                 else
                 {

@@ -39,18 +39,20 @@ namespace CATJadDOTNETSetup.Tests
             string first = Tool.InstallPath(root, "first", new[] { "CATJsyASPBootstrap" }, "Public Authenticated=\"false\"");
             string second = Tool.InstallPath(root, "second", new[] { "CATJsyASPBootstrap" });
 
-            var run = Deploy(site, empty + ";" + first + ";" + second, "-security", "none", "-db", "jdbc:db", "drv", "usr", "pwd");
+            // an install path without code\clr is passed over; the database URL holds XML's special characters
+            var run = Deploy(site, root + ";" + empty + ";" + first + ";" + second, "-security", "none", "-db", "jdbc:db?a=<1>&b='2'", "drv", "usr", "pwd");
 
             Assert.Equal(4, run.Code);
             Assert.Contains("Invalid option -webSite IIS://localhost/W3SVC/1", run.Out);
             Assert.Equal(File.ReadAllBytes(first + "\\code\\clr\\CATJsyASPBootstrap.dll"), File.ReadAllBytes(site + "\\bin\\CATJsyASPBootstrap.dll"));
             Assert.True(Directory.Exists(site + "\\logs"));
-            string config = File.ReadAllText(Path.Combine(site, "Web.config"));
-            Assert.Contains("<authentication mode=\"None\" />", config);
-            Assert.DoesNotContain("<location", config);
-            string[] db = { "jdbc:db", "drv", "usr", "pwd" };
+            XmlDocument config = new XmlDocument();
+            config.Load(Path.Combine(site, "Web.config"));
+            Assert.Equal("None", config.SelectSingleNode("configuration/system.web/authentication/@mode").Value);
+            Assert.Null(config.SelectSingleNode("configuration/location"));
+            string[] db = { "jdbc:db?a=<1>&b='2'", "drv", "usr", "pwd" };
             for (int i = 0; i < 4; i++)
-                Assert.Contains("<add key=\"Persistency" + i + "\" value=\"" + db[i] + "\" />", config);
+                Assert.Equal(db[i], config.SelectSingleNode("configuration/appSettings/add[@key='Persistency" + i + "']/@value").Value);
             Assert.Contains("Session_OnEnd", File.ReadAllText(Path.Combine(site, "Global.asax")));
             Assert.False(File.Exists(Path.Combine(site, "Logon.aspx")));
         }

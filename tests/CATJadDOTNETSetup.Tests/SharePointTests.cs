@@ -36,7 +36,7 @@ namespace CATJadDOTNETSetup.Tests
         (int Code, string Out) Deploy(string installPath, params string[] flags)
         {
             return Tool.Run(new[] { "-targetDir", _root, "-installPath", installPath, "-rootURI", "/web", "-resourceURI", "/web/file/",
-                "-security", "none", "-db", "url", "drv", "usr", "pwd", "-sps", _sps }.Concat(flags).ToArray());
+                "-security", "none", "-db", "url?a=1&b=2", "drv", "usr", "pwd", "-sps", _sps }.Concat(flags).ToArray());
         }
 
         XmlDocument Config()
@@ -71,9 +71,11 @@ namespace CATJadDOTNETSetup.Tests
 
             string bootstrap = _sps + "\\bin\\CATJdgSPSBootstrap.dll";
             Assert.Equal(File.ReadAllBytes(_inst + "\\code\\clr\\CATJdgSPSBootstrap.dll"), File.ReadAllBytes(bootstrap));
-            string[] db = { "url", "drv", "usr", "pwd" };
+            string[] db = { "url?a=1&b=2", "drv", "usr", "pwd" };
             for (int i = 0; i < 4; i++)
                 Assert.Equal(db[i], Setting("Persistency" + i));
+            Assert.Equal("1", Setting("Old"));
+            Assert.Equal(7, Config().SelectNodes("configuration/appSettings/add").Count);
             Assert.Equal("default", Setting("Environment"));
             Assert.Equal(_inst, Setting("CATInstallPath"));
             Assert.Null(Setting("CATStdoutFile"));
