@@ -307,7 +307,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                 return;
             }
 
-            if (Float.parseFloat(java.lang.System.getProperty("os.version")) >= (float)6)
+            if (Float.parseFloat(java.lang.System.getProperty("os.version")) >= 6)
             {
                 virtualDirectoryEntry.Properties["AccessExecute"].Insert(0, 1);
                 virtualDirectoryEntry.Properties["AccessScript"].Insert(0, 1);
@@ -315,7 +315,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
 
             try
             {
-                virtualDirectoryEntry.Invoke("AppCreate", new object[] { (bool)true });
+                virtualDirectoryEntry.Invoke("AppCreate", new object[] { true });
             }
             catch (System.Exception ex)
             {
@@ -561,7 +561,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
             for (int i = 0; i < iLevel; i++)
                 stringBuffer.append("---");
 
-            stringBuffer.append(" ").append((string)iEntry.Name).append("  ").append(iEntry.NativeGuid);
+            stringBuffer.append(" ").append(iEntry.Name).append("  ").append(iEntry.NativeGuid);
             java.lang.System.@out.println(stringBuffer.ToString());
             DirectoryEntries directoryEntries = iEntry.Children;
             System.Collections.IEnumerator enEntry = directoryEntries.GetEnumerator();
@@ -874,9 +874,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
 
             RegistrationHelper reg = new RegistrationHelper();
 
-            Type ServicedComponentType;
-
-            ServicedComponentType = (java.lang.Class.ToType(java.lang.Class.FromType(typeof(System.EnterpriseServices.ServicedComponent))));
+            Type ServicedComponentType = typeof(System.EnterpriseServices.ServicedComponent);
 
             System.Collections.Hashtable assemblies = new System.Collections.Hashtable();
             for (int iPath = 0; iPath < iPathList.Length; iPath++)
@@ -933,13 +931,13 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                                     {
                                         java.lang.System.err.println(new StringBuffer().append("ERROR : Assembly ").append(assemblyList[i]).append(" registration failed").ToString());
                                         if (ex.InnerException != null)
-                                            java.lang.System.err.println(new StringBuffer().append("Reason: ").append((object)ex.InnerException.Message).ToString());
+                                            java.lang.System.err.println(new StringBuffer().append("Reason: ").append(ex.InnerException.Message).ToString());
                                     }
                                     catch (System.Exception ex)
                                     {
                                         java.lang.System.err.println(new StringBuffer().append("Assembly ").append(assemblyList[i]).append(" registration failed").ToString());
-                                        java.lang.System.err.println((object)ex.Message);
-                                        java.lang.System.err.println((object)ex.StackTrace);
+                                        java.lang.System.err.println(ex.Message);
+                                        java.lang.System.err.println(ex.StackTrace);
                                     }
                                     break;
                                 }
@@ -1064,7 +1062,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
             catch (System.Exception ex)
             {
                 java.lang.System.@out.println("Cannot define AppSettings");
-                java.lang.System.@out.println(new StringBuffer().append("e: ").append((object)ex).ToString());
+                java.lang.System.@out.println(new StringBuffer().append("e: ").append(ex).ToString());
                 return (-1);
             }
 
@@ -1111,7 +1109,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
             catch (System.Exception ex)
             {
                 java.lang.System.@out.println("Cannot define SafeControls");
-                java.lang.System.@out.println(new StringBuffer().append("e: ").append((object)ex).ToString());
+                java.lang.System.@out.println(new StringBuffer().append("e: ").append(ex).ToString());
                 return (-1);
             }
 
@@ -1151,7 +1149,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
             catch (System.Exception ex)
             {
                 java.lang.System.@out.println("Cannot define httphandlers");
-                java.lang.System.@out.println(new StringBuffer().append("e: ").append((object)ex).ToString());
+                java.lang.System.@out.println(new StringBuffer().append("e: ").append(ex).ToString());
                 return (-1);
             }
 
@@ -1177,12 +1175,12 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                     string [] args = new string [2];
                     args[0] = new StringBuffer().append(binDirectory).append("\\stsadm.exe").ToString();
                     args[1] = new StringBuffer().append("-o addpath -url \"").append(iExcludedURL == null ? null : iExcludedURL.Replace("\"", "")).append("\" -type exclusion").ToString();
-                    System.Diagnostics.Process.Start(args[0], (string)args[1]);
+                    System.Diagnostics.Process.Start(args[0], args[1]);
                 }
                 catch (System.Exception ex)
                 {
                     java.lang.System.err.println("Cannot launch stsadm");
-                    java.lang.System.err.println(new StringBuffer().append("e: ").append((object)ex).ToString());
+                    java.lang.System.err.println(new StringBuffer().append("e: ").append(ex).ToString());
                     return (-1);
                 }
             }
@@ -1221,7 +1219,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
             {
                 c = Class.forName("com.quavanex.catjsystem.catjsyadmin.CATWPDeployment");
                 Method m = c.getMethod("generateDWPFiles", new Class[] { Class.FromType(typeof(string)), Class.FromType(typeof(string)), Class.FromType(typeof(string)) });
-                m.invoke(null, new object[] { lPath.ToString(), iWorkPath, _bootstrapFullName });
+                m.invoke(null, new object[] { lPath, iWorkPath, _bootstrapFullName });
             }
             catch (System.Exception ex)
             {

@@ -78,7 +78,6 @@ namespace java.lang
         private readonly global::System.Type _type;
         private Class(global::System.Type type) { _type = type; }
         public static Class FromType(global::System.Type type) { return new Class(type); }
-        public static global::System.Type ToType(Class c) { return c._type; }
 
         // Looks in the program's loaded assemblies
         public static Class forName(string name)

@@ -90,7 +90,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
             _ldapHostnPort = parms[1];
             _baseDN = parms[2];
             _admin = parms[3];
-            _password = decodeXOR(System.Convert.ToString(parms[4]));
+            _password = decodeXOR(parms[4]);
             _userFilter = parms[5];
             _groupDN = parms[6];
             _groupFilter = parms[7];
@@ -140,7 +140,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                     System.Console.Error.WriteLine("Error : no user can be retrieved through \"" + _userFilter);
                     return (2);
                 }
-                System.Console.Out.WriteLine(System.Convert.ToString(count) + " user(s) retrieved through given user filter ");
+                System.Console.Out.WriteLine(count + " user(s) retrieved through given user filter ");
 
             }
             catch (COMException e)
@@ -149,7 +149,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                 string[] LdapError = ((string[])(LdapErrors[errorCode]));
                 if ((LdapError == null))
                 {
-                    System.Console.Error.WriteLine("Invalid LDAP configuration : errorCode = " + System.Convert.ToString(errorCode));
+                    System.Console.Error.WriteLine("Invalid LDAP configuration : errorCode = " + errorCode);
                     System.Console.Error.WriteLine(e.ToString());
                 }
                 else
@@ -206,7 +206,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                 }
                 else
                 {
-                    System.Console.Out.WriteLine(System.Convert.ToString(count) + " group(s) retrieved through given group filter ");
+                    System.Console.Out.WriteLine(count + " group(s) retrieved through given group filter ");
                 }
             }
             catch (COMException e)
@@ -215,7 +215,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                 string[] LdapError = ((string[])(LdapErrors[errorCode]));
                 if ((LdapError == null))
                 {
-                    System.Console.Error.WriteLine("Invalid LDAP group configuration : errorCode = " + System.Convert.ToString(errorCode));
+                    System.Console.Error.WriteLine("Invalid LDAP group configuration : errorCode = " + errorCode);
                     System.Console.Error.WriteLine(e.ToString());
                 }
                 else
