@@ -56,13 +56,12 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
             {
                 DirectoryEntry directoryEntry = new DirectoryEntry(_w3svc);
                 System.DirectoryServices.PropertyValueCollection propertyValueCollection = directoryEntry.Properties["WebSvcExtRestrictionList"];
-                foreach (object obj2 in (System.Array)propertyValueCollection.Value)
+                foreach (string restriction in (System.Array)propertyValueCollection.Value)
                 {
-                    string str = (string)obj2;
-                    string[] strArray = str.Split(new char[1] { ',' });
-                    if ((strArray.Length == 5) && StringImpl.equals(strArray[4], _aspnetExtension))
+                    string[] fields = restriction.Split(new char[1] { ',' });
+                    if ((fields.Length == 5) && StringImpl.equals(fields[4], _aspnetExtension))
                     {
-                        if (StringImpl.equals(strArray[0], "0"))
+                        if (StringImpl.equals(fields[0], "0"))
                         {
                             java.lang.System.err.print("ERROR number: 1300 -> ");
                             java.lang.System.err.println(new StringBuffer().append("Web Service Extensions \"").append(_aspnetExtension).append("\" prohibited").ToString());
@@ -102,7 +101,6 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                         if (flag)
                         {
                             directoryEntry.Properties["Enable32bitAppOnWin64"].Value = true;
-                            propertyValueCollection = directoryEntry.Properties["Enable32bitAppOnWin64"];
                             directoryEntry.CommitChanges();
                             java.lang.System.@out.println("set W3SVC/AppPools/Enable32bitAppOnWin64");
                         }
@@ -119,14 +117,13 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
         {
             java.lang.System.@out.println("Configuring IIS to add mapping for the catservlet extension");
 
-            String webSite = _webSiteRoot;
             DirectoryEntry root = null;
 
-            if (DirectoryEntry.Exists(webSite))
-                root = new DirectoryEntry(webSite);
+            if (DirectoryEntry.Exists(_webSiteRoot))
+                root = new DirectoryEntry(_webSiteRoot);
             else
             {
-                java.lang.System.@out.println(new StringBuffer().append("IIS server root directory couldn't be located under path ").append(webSite).ToString());
+                java.lang.System.@out.println(new StringBuffer().append("IIS server root directory couldn't be located under path ").append(_webSiteRoot).ToString());
                 return;
             }
 
@@ -229,27 +226,25 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
             }
 
             java.lang.System.@out.println(new StringBuffer().append("Configure IIS for Virtual Directory ").append(iVirtualDirName).ToString());
-            string webSiteURI = _webSite;
-            DirectoryEntry webSite1 = null;
+            DirectoryEntry webSiteEntry = null;
 
-            if (DirectoryEntry.Exists(webSiteURI))
-                webSite1 = new DirectoryEntry(webSiteURI);
+            if (DirectoryEntry.Exists(_webSite))
+                webSiteEntry = new DirectoryEntry(_webSite);
             else
             {
-                java.lang.System.@out.println(new StringBuffer().append("IIS server couldn't be located under path ").append(webSiteURI).ToString());
+                java.lang.System.@out.println(new StringBuffer().append("IIS server couldn't be located under path ").append(_webSite).ToString());
                 dumpEntry(new DirectoryEntry(_w3svc), 0);
                 java.lang.System.exit(4);
             }
 
-            string webSiteRootURI = _webSiteRoot;
             DirectoryEntry webSiteRoot = null;
 
-            if (DirectoryEntry.Exists(webSiteRootURI))
-                webSiteRoot = new DirectoryEntry(webSiteRootURI);
+            if (DirectoryEntry.Exists(_webSiteRoot))
+                webSiteRoot = new DirectoryEntry(_webSiteRoot);
             else
             {
-                java.lang.System.@out.println(new StringBuffer().append("IIS server root directory couldn't be located under path ").append(webSiteRootURI).ToString());
-                dumpEntry(webSite1, 0);
+                java.lang.System.@out.println(new StringBuffer().append("IIS server root directory couldn't be located under path ").append(_webSiteRoot).ToString());
+                dumpEntry(webSiteEntry, 0);
                 java.lang.System.exit(4);
             }
 
@@ -257,8 +252,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
             {
                 try
                 {
-                    DirectoryEntry virtualDirectory1 = new DirectoryEntry(virtualDirectory);
-                    webSiteRoot.Children.Remove(virtualDirectory1);
+                    webSiteRoot.Children.Remove(new DirectoryEntry(virtualDirectory));
                 }
                 catch (System.Exception ex)
                 {
@@ -328,7 +322,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
             virtualDirectoryEntry.Properties["AppFriendlyName"].Insert(0, iVirtualDirName);
             virtualDirectoryEntry.CommitChanges();
             webSiteRoot.CommitChanges();
-            webSite1.CommitChanges();
+            webSiteEntry.CommitChanges();
 
             try
             {
@@ -357,7 +351,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
 
             virtualDirectoryEntry.CommitChanges();
             webSiteRoot.CommitChanges();
-            webSite1.CommitChanges();
+            webSiteEntry.CommitChanges();
 
             int iAuthFlags = (!(_security.isSecured() && _security.isWindowsSecured())) ? 1 : 3;
 
@@ -883,8 +877,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                 if (!Directory.Exists(dirInplantRep))
                     continue;
                 string[] assemblyList = Directory.GetFiles(dirInplantRep, "*.dll");
-                int len = assemblyList.Length;
-                for (int i = 0; i < len; i++)
+                for (int i = 0; i < assemblyList.Length; i++)
                 {
                     int index = StringImpl.lastIndexOf(assemblyList[i], '\\');
                     string assemblyName = StringImpl.substring(assemblyList[i], index + 1);
@@ -1237,9 +1230,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
         {
             StringCollection list = new StringCollection();
             ArrayList unsecureServlets = new ArrayList();
-            string sPath = iInstallPath;
-
-            String[] installPathList = sPath.Split(new char[] { ';' });
+            String[] installPathList = iInstallPath.Split(new char[] { ';' });
             for (int iPath = 0; iPath < installPathList.Length; iPath++)
             {
 

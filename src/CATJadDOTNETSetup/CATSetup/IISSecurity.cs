@@ -128,8 +128,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                 }
             }
 
-            string returnUserFilter = sb.ToString();
-            search.Filter = returnUserFilter;
+            search.Filter = sb.ToString();
             SearchResultCollection resultCol = null;
             try
             {
@@ -193,8 +192,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                 }
             }
 
-            returnUserFilter = sb.ToString();
-            search.Filter = returnUserFilter;
+            search.Filter = sb.ToString();
 
             try
             {
