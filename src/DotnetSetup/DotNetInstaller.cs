@@ -90,15 +90,15 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                     {
                         DirectoryEntry directoryEntry = new DirectoryEntry(new StringBuffer().append(_w3svc).append("/AppPools").ToString());
                         System.DirectoryServices.PropertyValueCollection propertyValueCollection = directoryEntry.Properties["Enable32bitAppOnWin64"];
-                        bool flag = false;
+                        bool enable = false;
                         if (propertyValueCollection == null)
-                            flag = true;
+                            enable = true;
                         else if (propertyValueCollection.Value is bool)
                         {
                             if (!((bool)propertyValueCollection.Value))
-                                flag = true;
+                                enable = true;
                         }
-                        if (flag)
+                        if (enable)
                         {
                             directoryEntry.Properties["Enable32bitAppOnWin64"].Value = true;
                             directoryEntry.CommitChanges();
@@ -176,12 +176,12 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
         private static void setPoolIdentity(string appPoolName, string appPoolUserName, string appPoolUserPass)
         {
             DirectoryEntry appPool;
-            DirectoryEntry w3svc;
+            DirectoryEntry appPools;
 
             try
             {
-                w3svc = new DirectoryEntry(new StringBuffer().append(_w3svc).append("/AppPools").ToString());
-                appPool = w3svc.Children.Find(appPoolName, "IIsApplicationPool");
+                appPools = new DirectoryEntry(new StringBuffer().append(_w3svc).append("/AppPools").ToString());
+                appPool = appPools.Children.Find(appPoolName, "IIsApplicationPool");
 
                 appPool.InvokeSet("AppPoolIdentityType", new object[] { new Integer(3) });
                 appPool.InvokeSet("WAMUserName", new object[] { appPoolUserName });
@@ -353,11 +353,11 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
             webSiteRoot.CommitChanges();
             webSiteEntry.CommitChanges();
 
-            int iAuthFlags = (!(_security.isSecured() && _security.isWindowsSecured())) ? 1 : 3;
+            int authFlags = (!(_security.isSecured() && _security.isWindowsSecured())) ? 1 : 3;
 
             try
             {
-                virtualDirectoryEntry.Properties["AuthFlags"].Value = iAuthFlags;
+                virtualDirectoryEntry.Properties["AuthFlags"].Value = authFlags;
             }
             catch (System.Exception ex)
             {
@@ -583,7 +583,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                     java.lang.System.exit(1);
                 }
             }
-            bool flag = false;
+            bool copied = false;
             for (int index = 0; index < iPathList.Length; ++index)
             {
                 if (File.Exists(new StringBuffer().append(iPathList[index]).append("\\code\\clr\\CATJsyASPBootstrap.dll").ToString()))
@@ -591,7 +591,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                     try
                     {
                         File.Copy(new StringBuffer().append(iPathList[index]).append("\\code\\clr\\CATJsyASPBootstrap.dll").ToString(), new StringBuffer().append(iTargetDir).append("\\bin\\CATJsyASPBootstrap.dll").ToString(), true);
-                        flag = true;
+                        copied = true;
                     }
                     catch (System.Exception ex)
                     {
@@ -603,7 +603,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                     break;
                 }
             }
-            if (!flag)
+            if (!copied)
             {
                 java.lang.System.@out.println("file CATJsyASPBootstrap.dll not found in installPath concatenation");
                 java.lang.System.@out.println("aborting");
@@ -873,10 +873,10 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
             System.Collections.Hashtable assemblies = new System.Collections.Hashtable();
             for (int iPath = 0; iPath < iPathList.Length; iPath++)
             {
-                string dirInplantRep = Path.Combine(iPathList[iPath], "code\\clr");
-                if (!Directory.Exists(dirInplantRep))
+                string clrDirectory = Path.Combine(iPathList[iPath], "code\\clr");
+                if (!Directory.Exists(clrDirectory))
                     continue;
-                string[] assemblyList = Directory.GetFiles(dirInplantRep, "*.dll");
+                string[] assemblyList = Directory.GetFiles(clrDirectory, "*.dll");
                 for (int i = 0; i < assemblyList.Length; i++)
                 {
                     int index = StringImpl.lastIndexOf(assemblyList[i], '\\');
@@ -913,11 +913,11 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                                 if (types[j] != null && types[j].IsSubclassOf(ServicedComponentType) && !types[j].IsAbstract)
                                 {
                                     java.lang.System.@out.println(new StringBuffer().append("Registering assembly ").append(assemblyList[i]).ToString());
-                                    string aString = "PPR Components";
-                                    string bString = null;
+                                    string applicationName = "PPR Components";
+                                    string typeLibrary = null;
                                     try
                                     {
-                                        reg.InstallAssembly(assemblyList[i], ref aString, ref bString, InstallationFlags.FindOrCreateTargetApplication);
+                                        reg.InstallAssembly(assemblyList[i], ref applicationName, ref typeLibrary, InstallationFlags.FindOrCreateTargetApplication);
                                         java.lang.System.@out.println(new StringBuffer().append("Assembly ").append(assemblyList[i]).append(" correctly registered").ToString());
                                     }
                                     catch (RegistrationException ex)
@@ -962,7 +962,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                 }
             }
 
-            bool flag = false;
+            bool copied = false;
             for (int index = 0; index < iPathList.Length; ++index)
             {
                 if (File.Exists(new StringBuffer().append(iPathList[index]).append("\\code\\clr\\CATJdgSPSBootstrap.dll").ToString()))
@@ -970,7 +970,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                     try
                     {
                         File.Copy(new StringBuffer().append(iPathList[index]).append("\\code\\clr\\CATJdgSPSBootstrap.dll").ToString(), new StringBuffer().append(iIISPath).append("\\bin\\CATJdgSPSBootstrap.dll").ToString(), true);
-                        flag = true;
+                        copied = true;
                     }
                     catch (System.Exception ex)
                     {
@@ -981,7 +981,7 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                     break;
                 }
             }
-            if (!flag)
+            if (!copied)
             {
                 java.lang.System.@out.println("file CATJdgSPSBootstrap.dll not found in installPath concatenation");
                 java.lang.System.@out.println("aborting");
@@ -1072,19 +1072,19 @@ namespace com.quavanex.catjadministration.catjaddotnetsetup
                     XmlNode safeControls = document.SelectSingleNode("configuration/SharePoint/SafeControls");
 
                     // Check if our assembly is already in
-                    XmlNodeList textAssemblies = safeControls.ChildNodes;
+                    XmlNodeList safeControlList = safeControls.ChildNodes;
                     bool ok = false;
-                    for (int i = 0; i < textAssemblies.Count; i++)
+                    for (int i = 0; i < safeControlList.Count; i++)
                     {
                         // Process only nodes containing attributes
-                        if (textAssemblies.Item(i) is XmlComment)
+                        if (safeControlList.Item(i) is XmlComment)
                             continue;
-                        if (textAssemblies.Item(i) is XmlWhitespace)
+                        if (safeControlList.Item(i) is XmlWhitespace)
                             continue;
-                        if (textAssemblies.Item(i).Attributes["Assembly"] == null)
+                        if (safeControlList.Item(i).Attributes["Assembly"] == null)
                             continue;
 
-                        if (StringImpl.indexOf(textAssemblies.Item(i).Attributes["Assembly"].Value, "CATJdgSPSBootstrap") != -1)
+                        if (StringImpl.indexOf(safeControlList.Item(i).Attributes["Assembly"].Value, "CATJdgSPSBootstrap") != -1)
                         {
                             ok = true;
                             break;
